@@ -1,7 +1,6 @@
 using System;
 using System.IO.Ports;
 using System.Threading;
-using System.Windows.Controls;
 using System.Windows;
 using System.Drawing;
 using System.IO;
