@@ -308,52 +308,52 @@ namespace mibelia
                         switch ((byte)command[0])
                         {
                             case 0x00: // POWERON
-                                command = _mibeliaConfig.CmdsPOWERON.ToString();
+                                command = string.Join(" ", _mibeliaConfig.CmdsPOWERON);
                                 break;
                             case 0x01: // POWEROFF
-                                command = _mibeliaConfig.CmdsPOWEROFF.ToString();
+                                command = string.Join(" ", _mibeliaConfig.CmdsPOWEROFF);
                                 break;
                             case 0x04: // SELECTHDMI1
-                                command = _mibeliaConfig.CmdsHDMI.ToString();
+                                command = string.Join(" ", _mibeliaConfig.CmdsHDMI);
                                 break;
                             case 0x0C:
-                                command = _mibeliaConfig.CmdsBLANK.ToString();
+                                command = string.Join(" ", _mibeliaConfig.CmdsBLANK);
                                 break;
                             case 0x0D:
-                                command = _mibeliaConfig.CmdsUNBLANK.ToString();
+                                command = string.Join(" ", _mibeliaConfig.CmdsUNBLANK);
                                 break;
                             case 0x0E:
-                                command = _mibeliaConfig.CmdsPOWEROFF.ToString();
+                                command = string.Join(" ", _mibeliaConfig.CmdsPOWEROFF);
                                 break;
                             case 0xA0: // LAMPMODENORMAL
-                                command = _mibeliaConfig.CmdsLAMPMODENORMAL.ToString();
+                                command = string.Join(" ", _mibeliaConfig.CmdsLAMPMODENORMAL);
                                 break;
                             case 0x12: // IMAGEREAL
-                                command = _mibeliaConfig.CmdsIMAGEREAL.ToString();
+                                command = string.Join(" ", _mibeliaConfig.CmdsIMAGEREAL);
                                 break;
                             case 0xAA: // 3DON
-                                command = _mibeliaConfig.Cmds3DON.ToString();
+                                command = string.Join(" ", _mibeliaConfig.Cmds3DON);
                                 break;
                             case 0xAB: // 3DNVIDIA
-                                command = _mibeliaConfig.Cmds3DNVIDIA.ToString();
+                                command = string.Join(" ", _mibeliaConfig.Cmds3DNVIDIA);
                                 break;
                             case 0xAC: // 3DOFF
-                                command = _mibeliaConfig.Cmds3DOFF.ToString();
+                                command = string.Join(" ", _mibeliaConfig.Cmds3DOFF);
                                 break;
                             case 0xC8: // MONODYNAMIC
-                                command = _mibeliaConfig.CmdsMONODYNAMIC.ToString();
+                                command = string.Join(" ", _mibeliaConfig.CmdsMONODYNAMIC);
                                 break;
                             case 0xC9: // STEREOREAL
-                                command = _mibeliaConfig.CmdsSTEREOREAL.ToString();
+                                command = string.Join(" ", _mibeliaConfig.CmdsSTEREOREAL);
                                 break;
                             case 0xCA: // STEREODYNAMIC
-                                command = _mibeliaConfig.CmdsSTEREODYNAMIC.ToString();
+                                command = string.Join(" ", _mibeliaConfig.CmdsSTEREODYNAMIC);
                                 break;
                             case 0xCB: // MONOREAL 
-                                command = _mibeliaConfig.CmdsMONOREAL.ToString();
+                                command = string.Join(" ", _mibeliaConfig.CmdsMONOREAL);
                                 break;
                             case 0x3C: // STATUS
-                                command = _mibeliaConfig.CmdsSTATUSREAD.ToString();
+                                command = string.Join(" ", _mibeliaConfig.CmdsSTATUSREAD);
                                 break;
                             case 0xCC:// anti burn in
                             default:

@@ -1,0 +1,104 @@
+using System.Collections.Generic;
+using System.Net.Sockets;
+using Stubs.Devices;
+using Xunit;
+
+namespace mibelia.Tests
+{
+    public class CyrotixTests
+    {
+        private static MIBELIAConfiguration Config(Bench bench, params string[] lines)
+        {
+            var all = new List<string> { "LocalIP 127.0.0.1", $"LocalPort {Bench.FreePort()}", "CommandDelay 0", "SerialTimeout 500" };
+            all.AddRange(lines);
+            return bench.Config(all.ToArray());
+        }
+
+        private static void AssertAnswers(string answer, params string[] portAnswers)
+        {
+            Assert.StartsWith(portAnswers.Length.ToString(), answer);
+            Assert.EndsWith("\n\r", answer);
+            foreach (string portAnswer in portAnswers)
+            {
+                Assert.Contains(portAnswer + " ", answer);
+            }
+        }
+
+        [Fact]
+        public void Method4SendsEveryCommandToEveryConfiguredProjector()
+        {
+            using (var bench = new Bench())
+            {
+                var left = new CyrotixProjector();
+                var right = new CyrotixProjector();
+                bench.Cable("COM3", left);
+                bench.Cable("COM4", right);
+                var config = Config(bench, "CommunicationMethod 4", "BeamerSerialPorts COM3,COM4");
+                var cyrotix = new MIBELIAToCyrotix(config, bench.AppendLog);
+                var client = bench.Client(config.LocalPort);
+
+                AssertAnswers(Bench.Ask(client, "\0"), "COM3:#PWR=1", "COM4:#PWR=1");
+                Assert.Equal("1", left.State["PWR"]);
+                Assert.Equal("1", right.State["PWR"]);
+
+                right.State["PWR"] = "0";
+                AssertAnswers(Bench.Ask(client, "#PWR?!"), "COM3:#PWR=1", "COM4:#PWR=0");
+            }
+        }
+
+        [Fact]
+        public void PortWithNoProjectorAnswersErrWhileTheOtherAnswers()
+        {
+            using (var bench = new Bench())
+            {
+                bench.Cable("COM3", new CyrotixProjector());
+                bench.Cable("COM4");
+                var config = Config(bench, "CommunicationMethod 4", "BeamerSerialPorts COM3 COM4");
+                var cyrotix = new MIBELIAToCyrotix(config, bench.AppendLog);
+
+                AssertAnswers(Bench.Ask(bench.Client(config.LocalPort), "#PWR?!"), "COM3:#PWR=0", "COM4:ERR");
+            }
+        }
+
+        [Fact]
+        public void Method5FollowsTheDiscoveredPortList()
+        {
+            using (var bench = new Bench())
+            {
+                var first = new CyrotixProjector();
+                var second = new CyrotixProjector();
+                bench.Cable("COM3", first);
+                bench.Cable("COM4", second);
+                var config = Config(bench, "CommunicationMethod 5");
+                config.DynamicBeamerSerialPorts.Add("COM3");
+                var cyrotix = new MIBELIAToCyrotix(config, bench.AppendLog);
+                cyrotix.Connect();
+                var client = bench.Client(config.LocalPort);
+                AssertAnswers(Bench.Ask(client, "\0"), "COM3:#PWR=1");
+
+                config.DynamicBeamerSerialPorts.Clear();
+                config.DynamicBeamerSerialPorts.Add("COM4");
+                cyrotix.UpdateCyrotixPortList(config.DynamicBeamerSerialPorts);
+
+                AssertAnswers(Bench.Ask(client, "\u0001"), "COM4:#PWR=0");
+                Assert.Equal(1, cyrotix.GetConnectionCount);
+                Assert.Equal("1", first.State["PWR"]);
+                Assert.Equal("0", second.State["PWR"]);
+            }
+        }
+
+        [Fact]
+        public void TcpServerTakesOneClientAndNeedsItsDelegates()
+        {
+            using (var bench = new Bench())
+            {
+                var config = Config(bench, "CommunicationMethod 4");
+                var cyrotix = new MIBELIAToCyrotix(config, bench.AppendLog);
+                bench.Client(config.LocalPort);
+
+                Assert.Equal("MIBELIA: TCP Server busy", Bench.ReadAnswer(bench.Client(config.LocalPort)));
+                Assert.False(new TcpServer(null, "127.0.0.1", Bench.FreePort(), 1, null, null, bench.AppendLog).Start());
+            }
+        }
+    }
+}
