@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Stubs.Devices;
+using Xunit;
 
 namespace mibelia.Tests
 {
@@ -89,6 +90,16 @@ namespace mibelia.Tests
                 answer.Append(Encoding.UTF8.GetString(buffer, 0, count));
             }
             return answer.ToString();
+        }
+
+        public static void AssertAnswers(string answer, params string[] portAnswers)
+        {
+            Assert.StartsWith(portAnswers.Length.ToString(), answer);
+            Assert.EndsWith("\n\r", answer);
+            foreach (string portAnswer in portAnswers)
+            {
+                Assert.Contains(portAnswer + " ", answer);
+            }
         }
 
         public void Dispose()

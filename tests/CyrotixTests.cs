@@ -14,16 +14,6 @@ namespace mibelia.Tests
             return bench.Config(all.ToArray());
         }
 
-        private static void AssertAnswers(string answer, params string[] portAnswers)
-        {
-            Assert.StartsWith(portAnswers.Length.ToString(), answer);
-            Assert.EndsWith("\n\r", answer);
-            foreach (string portAnswer in portAnswers)
-            {
-                Assert.Contains(portAnswer + " ", answer);
-            }
-        }
-
         [Fact]
         public void Method4SendsEveryCommandToEveryConfiguredProjector()
         {
@@ -37,12 +27,12 @@ namespace mibelia.Tests
                 var cyrotix = new MIBELIAToCyrotix(config, bench.AppendLog);
                 var client = bench.Client(config.LocalPort);
 
-                AssertAnswers(Bench.Ask(client, "\0"), "COM3:#PWR=1", "COM4:#PWR=1");
+                Bench.AssertAnswers(Bench.Ask(client, "\0"), "COM3:#PWR=1", "COM4:#PWR=1");
                 Assert.Equal("1", left.State["PWR"]);
                 Assert.Equal("1", right.State["PWR"]);
 
                 right.State["PWR"] = "0";
-                AssertAnswers(Bench.Ask(client, "#PWR?!"), "COM3:#PWR=1", "COM4:#PWR=0");
+                Bench.AssertAnswers(Bench.Ask(client, "#PWR?!"), "COM3:#PWR=1", "COM4:#PWR=0");
             }
         }
 
@@ -56,7 +46,7 @@ namespace mibelia.Tests
                 var config = Config(bench, "CommunicationMethod 4", "BeamerSerialPorts COM3 COM4");
                 var cyrotix = new MIBELIAToCyrotix(config, bench.AppendLog);
 
-                AssertAnswers(Bench.Ask(bench.Client(config.LocalPort), "#PWR?!"), "COM3:#PWR=0", "COM4:ERR");
+                Bench.AssertAnswers(Bench.Ask(bench.Client(config.LocalPort), "#PWR?!"), "COM3:#PWR=0", "COM4:ERR");
             }
         }
 
@@ -74,13 +64,13 @@ namespace mibelia.Tests
                 var cyrotix = new MIBELIAToCyrotix(config, bench.AppendLog);
                 cyrotix.Connect();
                 var client = bench.Client(config.LocalPort);
-                AssertAnswers(Bench.Ask(client, "\0"), "COM3:#PWR=1");
+                Bench.AssertAnswers(Bench.Ask(client, "\0"), "COM3:#PWR=1");
 
                 config.DynamicBeamerSerialPorts.Clear();
                 config.DynamicBeamerSerialPorts.Add("COM4");
                 cyrotix.UpdateCyrotixPortList(config.DynamicBeamerSerialPorts);
 
-                AssertAnswers(Bench.Ask(client, "\u0001"), "COM4:#PWR=0");
+                Bench.AssertAnswers(Bench.Ask(client, "\u0001"), "COM4:#PWR=0");
                 Assert.Equal(1, cyrotix.GetConnectionCount);
                 Assert.Equal("1", first.State["PWR"]);
                 Assert.Equal("0", second.State["PWR"]);

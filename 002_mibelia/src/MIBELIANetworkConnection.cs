@@ -64,6 +64,9 @@ namespace mibelia
             {
                 try
                 {
+                    // a closed client cannot connect again: every attempt takes a new one
+                    _client = new TcpClient();
+
                     // try to connect with timeout
                     IAsyncResult ar = _client.BeginConnect(_ip, _port, new AsyncCallback(_connectCallback), _client);
 

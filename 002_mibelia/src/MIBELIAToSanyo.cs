@@ -444,35 +444,35 @@ namespace mibelia
                     switch (command[0])     // <rs232_handler cmd_page="avr">
                     {
                         case (char)0:       //   <page_JSON arduino_cmd="POWER">
-                            command = _mibeliaConfig.CmdsPOWERON.ToString();
+                            command = String.Join(" ", _mibeliaConfig.CmdsPOWERON);
                             break;
                      
                         case (char)1:       //   <page_JSON arduino_cmd="POWER">
-                            command = _mibeliaConfig.CmdsPOWEROFF.ToString();
+                            command = String.Join(" ", _mibeliaConfig.CmdsPOWEROFF);
                             break;
 
                         case (char)4:       //   <page_JSON arduino_cmd="HDMI">
-                            command = _mibeliaConfig.CmdsHDMI.ToString();
+                            command = String.Join(" ", _mibeliaConfig.CmdsHDMI);
                             break;
 
                         case (char)12:      //   <page_JSON arduino_cmd="HOLD">
-                            command = _mibeliaConfig.CmdsBLANK.ToString();
+                            command = String.Join(" ", _mibeliaConfig.CmdsBLANK);
                             break;          
 
                         case (char)13:      //   <page_JSON arduino_cmd="UNHOLD">
-                            command = _mibeliaConfig.CmdsUNBLANK.ToString();
+                            command = String.Join(" ", _mibeliaConfig.CmdsUNBLANK);
                             break;          
 
                         case (char)14:      //   <page_JSON arduino_cmd="POWEROFF">
-                            command = _mibeliaConfig.CmdsPOWEROFF.ToString();
+                            command = String.Join(" ", _mibeliaConfig.CmdsPOWEROFF);
                             break;          
 
                         case (char)18:      //   <page_JSON arduino_cmd="VRWALL">
-                            command = _mibeliaConfig.CmdsIMAGEREAL.ToString();
+                            command = String.Join(" ", _mibeliaConfig.CmdsIMAGEREAL);
                             break;          
 
                         case (char)60:      //   <page_JSON arduino_cmd="STATUSREAD">
-                            command = _mibeliaConfig.CmdsSTATUSREAD.ToString();
+                            command = String.Join(" ", _mibeliaConfig.CmdsSTATUSREAD);
                             break;
 
 
@@ -481,35 +481,35 @@ namespace mibelia
                             break;          //   </page_JSON>
 
                         case (char)200:      //   <page_JSON MonoDynamic>
-                            command = _mibeliaConfig.CmdsMONODYNAMIC.ToString();
+                            command = String.Join(" ", _mibeliaConfig.CmdsMONODYNAMIC);
                             break;          //   </page_JSON>
 
                         case (char)160:      //   <page_JSON LampModeNormal>
-                            command = _mibeliaConfig.CmdsLAMPMODENORMAL.ToString();
+                            command = String.Join(" ", _mibeliaConfig.CmdsLAMPMODENORMAL);
                             break;          //   </page_JSON>
 
                         case (char)170:      //   <page_JSON stereoActive3DOn>
-                            command = _mibeliaConfig.Cmds3DON.ToString();
+                            command = String.Join(" ", _mibeliaConfig.Cmds3DON);
                             break;          //   </page_JSON>
 
                         case (char)171:      //  <page_JSON StereoActive3D NVIDIA>
-                            command = _mibeliaConfig.Cmds3DNVIDIA.ToString();
+                            command = String.Join(" ", _mibeliaConfig.Cmds3DNVIDIA);
                             break;          //  </page_JSON>
 
                         case (char)172:      //   <page_JSON stereoActive3DOff>
-                            command = _mibeliaConfig.Cmds3DOFF.ToString();
+                            command = String.Join(" ", _mibeliaConfig.Cmds3DOFF);
                             break;          //   </page_JSON>
 
                         case (char)201:      //   <page_JSON StereoReal>
-                            command = _mibeliaConfig.CmdsSTEREOREAL.ToString();
+                            command = String.Join(" ", _mibeliaConfig.CmdsSTEREOREAL);
                             break;         //   </page_JSON>
 
                         case (char)202:     //   <page_JSON StereoDynamic>
-                            command = _mibeliaConfig.CmdsSTEREODYNAMIC.ToString();
+                            command = String.Join(" ", _mibeliaConfig.CmdsSTEREODYNAMIC);
                             break;          //   </page_JSON>
 
                         case (char)203:     //   <page_JSON MonoReal DeviceImage="image_MonoReal.png">
-                            command = _mibeliaConfig.CmdsMONOREAL.ToString();
+                            command = String.Join(" ", _mibeliaConfig.CmdsMONOREAL);
                             break;          // </rs232_handler>
 
                         default:

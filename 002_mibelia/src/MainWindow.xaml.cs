@@ -218,8 +218,8 @@ namespace mibelia
                 serialPortManager = new MIBELIASerialPortManager(mibeliaConfig,
                                                              new appendToLogFunc(
                                                              serialManagerViewModel.appendLogText));
-                // Method 0 only logs port changes through SanyoListChanged; no projector manager
-                // is created for it here.
+                // For method 0 the projector manager is created in SanyoListChanged once ports
+                // are found.
                 serialPortManager.SanyoChanged += new MIBELIASerialPortManager.SanyoListChangedEventhandler(SanyoListChanged);
             }
             
@@ -443,15 +443,34 @@ namespace mibelia
             }
         }
         /// <summary>
-        /// Only logs the new list; no manager is started or updated here.
+        /// Mirrors CyrotixListChanged for the Sanyo/Panasonic/Canon ports of communication method 0:
+        /// the first list starts MIBELIAToSanyo, later lists update it.
         /// </summary>
         public void SanyoListChanged(Object sender, EventArgs e)
         {
             logStringList("New Sanyo/Panasonic/Canon Portlist detected: ", serialPortManager.activeSanyoPorts);
 
-            mainViewModel.LogText += $"Starting Sanyo/Panasonic/Canon commumication manager... ";
+            // discovered Portlist
+            mibeliaConfig.DynamicBeamerSerialPorts.Clear();
+            foreach (var port in serialPortManager.activeSanyoPorts)
+                mibeliaConfig.DynamicBeamerSerialPorts.Add(port);
 
-            mainViewModel.LogText += $"OK \n\n";
+            if (mibeliaToSanyo == null)
+            {
+                mainViewModel.LogText += $"Starting Sanyo/Panasonic/Canon commumication manager... ";
+
+                mibeliaToSanyo = new MIBELIAToSanyo(mibeliaConfig,
+                                            new appendToLogFunc(commandViewModel.appendLogText));
+                mibeliaToSanyo.Connect();
+
+                mainViewModel.LogText += $"OK \n\n";
+            }
+            else // re-use Communication manager with new portlist
+            {
+                mibeliaToSanyo.UpdateSanyoPortList(mibeliaConfig.DynamicBeamerSerialPorts);
+
+                mainViewModel.LogText += $"Sanyo/Panasonic/Canon commumication manager update complete.\n\n";
+            }
         }
 
         /// <summary>
