@@ -303,6 +303,7 @@ namespace mibelia
                 // into the discovery branch below.
                 mibeliaToAVR = new MIBELIAToAVR(mibeliaConfig,
                                         new appendToLogFunc(avrViewModel.appendLogText));
+                mibeliaToAVR.Connect();
                 if (mibeliaConfig != null)
                     mainViewModel.LogText += $"AVR commumication manager is running.\n\n";
                 else
