@@ -17,6 +17,10 @@ namespace mibelia
         private const string _cmdPWR = "#PWR?!";     // CYROTIX "get power state" command
         private const string _exPWR  = "#PWR=";      // Expected response prefix (power state)
 
+        private const string _cmdCR0 = "CR0\r";      // SANYO "status read" command
+        private const string _cmdOPSTATUS = "op status ?\r";   // VIVITEK "operation status" query
+        private const string _exOPSTATUS  = "OP STATUS";        // Expected response (operation status)
+
         private SerialPort          _port;
         private readonly object     _locker = new object();
         private int                 _timeOut;
@@ -379,14 +383,69 @@ namespace mibelia
         // ********************************************************************
         public void checkForSanyoConnection()
         {
-            
+            lock (_locker)
+            {
+                _isSanyoConnection = false;
+                bool portIsOpen = IsOpen;
+                try
+                {
+                    if (!portIsOpen)
+                    {
+                        Open();
+                        if (!IsOpen) { return; }
+                    }
+                    Write(_cmdCR0);
+                    // The status code comes back up to CR; a timeout throws and the probe fails.
+                    string result = ReadTo("\r");
+
+                    // Restore port state
+                    if(!portIsOpen) { Close(); }
+
+                    // Only the status codes a Sanyo/Panasonic/Canon projector gives count.
+                    if(!MIBELIASanyoConnection.StatusCodes.Contains(result)) { return; }
+                }
+
+                catch (Exception)
+                {
+                    if (!portIsOpen) { Close(); }
+                    return;
+                }
+                _isSanyoConnection = true;
+            }
         }
         // ********************************************************************
         // checkForVivitekConnection()
         // ********************************************************************
         public void checkForVivitekConnection()
         {
-            
+            lock (_locker)
+            {
+                _isVivitekConnection = false;
+                bool portIsOpen = IsOpen;
+                try
+                {
+                    if (!portIsOpen)
+                    {
+                        Open();
+                        if (!IsOpen) { return; }
+                    }
+                    Write(_cmdOPSTATUS);
+                    string result = ReadTo("\r");
+
+                    // Restore port state
+                    if(!portIsOpen) { Close(); }
+
+                    // A Vivitek answers the operation query with "OP STATUS = n".
+                    if(!result.Contains(_exOPSTATUS)) { return; }
+                }
+
+                catch (Exception)
+                {
+                    if (!portIsOpen) { Close(); }
+                    return;
+                }
+                _isVivitekConnection = true;
+            }
         }
         // ********************************************************************
         // checkForCyrotixConnection()

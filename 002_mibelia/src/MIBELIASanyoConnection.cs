@@ -36,6 +36,11 @@ namespace mibelia
         public string Peer { get; }
 
         /// <summary>
+        /// The replies to the status read "CR0" that only a Sanyo/Panasonic/Canon projector gives.
+        /// </summary>
+        public static readonly string[] StatusCodes = { "80", "00", "40", "20", "10", "28", "88", "24", "04", "21", "81" };
+
+        /// <summary>
         /// Gives the IP address for network connections, because _comPort is only set by the serial
         /// constructor.
         /// </summary>
@@ -178,7 +183,7 @@ namespace mibelia
 
                 Write("CR0");
                 string regStatus = Read();
-                return regStatus.Equals("80") || regStatus.Equals("00") || regStatus.Equals("40") || regStatus.Equals("20") || regStatus.Equals("10") || regStatus.Equals("28") || regStatus.Equals("88") || regStatus.Equals("24") || regStatus.Equals("04") || regStatus.Equals("21") || regStatus.Equals("81");
+                return Array.IndexOf(StatusCodes, regStatus) >= 0;
             }
 
         }

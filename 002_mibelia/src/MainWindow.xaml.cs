@@ -232,8 +232,8 @@ namespace mibelia
                                                                  new appendToLogFunc(
                                                                  serialManagerViewModel.appendLogText));
                 }
-                // Vivitek reuses the SanyoChanged event but with its own handler.
-                serialPortManager.SanyoChanged += new MIBELIASerialPortManager.SanyoListChangedEventhandler(VivitekListChanged);
+                // Vivitek ports are reported through their own event.
+                serialPortManager.VivitekChanged += new MIBELIASerialPortManager.VivitekListChangedEventhandler(VivitekListChanged);
             }
 
             if (mibeliaConfig.CommunicationMethod == 4)

@@ -318,7 +318,7 @@ namespace mibelia
                 labelConnections.Add(con);
                 _logFunc($"  --> Checking port {comPort} for Vivitek ... \n");
 
-                Thread t = new Thread(() => { con.checkForSanyoConnection(); });
+                Thread t = new Thread(() => { con.checkForVivitekConnection(); });
                 labelThreads.Add(t);
                 t.Start();
             }
