@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Ports;
-using mibelia;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Net.Sockets;
 using Stubs.Devices;
 using Xunit;
 
