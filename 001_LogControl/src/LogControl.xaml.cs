@@ -19,7 +19,7 @@ namespace LogControl
         /// <summary>
         /// ログを追加する
         /// </summary>
-        private void _appendLogText(string text)
+        public void _appendLogText(string text)
         {
             // Nothing is appended until InitializeComponent has set textBoxLog.
             if ( null == textBoxLog )
