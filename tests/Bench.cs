@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using Stubs.Devices;
 using Xunit;
 
@@ -19,6 +20,15 @@ namespace mibelia.Tests
         private readonly List<IDisposable> _parts = new List<IDisposable>();
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "mibelia-" + Guid.NewGuid().ToString("N"));
         public readonly List<string> Log = new List<string>();
+
+        static Bench()
+        {
+            // The test host keeps pool threads of its own blocked, which the program has free outside
+            // a test run; the command servers block one while they run a command, and the socket
+            // completions of that command need another, or wait for the pool to grow.
+            ThreadPool.GetMinThreads(out int workers, out int completionPorts);
+            ThreadPool.SetMinThreads(workers + 8, completionPorts);
+        }
 
         public Bench()
         {
