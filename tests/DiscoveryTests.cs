@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using Stubs.Devices;
 using Xunit;
@@ -12,8 +13,11 @@ namespace mibelia.Tests
 
         private readonly Dictionary<string, int> _events = new Dictionary<string, int> { { "Cyrotix", 0 }, { "Sanyo", 0 }, { "Vivitek", 0 }, { "AVR", 0 } };
 
+        private List<string> _log;
+
         private MIBELIASerialPortManager Manager(Bench bench)
         {
+            _log = bench.Log;
             var manager = new MIBELIASerialPortManager(bench.Config("AVRTimeOut 1000"), bench.AppendLog);
             Managers.Add(manager);
             manager.CyrotixChanged += (s, e) => Count("Cyrotix");
@@ -31,13 +35,24 @@ namespace mibelia.Tests
             }
         }
 
+        /// <summary>
+        /// Waits for the event and for the end of the pass that raised it, whose probes would
+        /// otherwise go on opening ports by name in the next test's folder.</summary>
         private void WaitFor(string list, int count)
         {
-            for (int i = 0; i < 300 && _events[list] < count; i++)
+            for (int i = 0; i < 300 && (_events[list] < count || Probing()); i++)
             {
                 Thread.Sleep(100);
             }
             Assert.Equal(count, _events[list]);
+        }
+
+        private bool Probing()
+        {
+            lock (_log)
+            {
+                return _log.Count(l => l.StartsWith("PortManager has detected")) > _log.Count(l => l.StartsWith("Portmanager is ready"));
+            }
         }
 
         private MIBELIASerialPortManager Discover(Bench bench, out VirtualSerialCable cyrotixCable)

@@ -2,7 +2,7 @@
 // mibelia's SerialPortManager calls. The serial ports of this "PC" are the entries named COM* in the
 // current folder: a Win32_PnPEntity query lists each as a device captioned "Virtual serial port (COMn)",
 // and an event watcher raises EventArrived whenever that set of entries changes (a device arrived
-// or left). The watcher watches the folder that was current when it started, until it is gone.
+// or left). The watcher watches the folder that was current when it started, while it is current.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -122,10 +122,16 @@ namespace System.Management
             var thread = new Thread(() =>
             {
                 string[] known = SerialPorts.Entries(folder);
-                while (_running && Directory.Exists(folder))
+                while (_running)
                 {
                     Thread.Sleep(200);
                     string[] now = SerialPorts.Entries(folder);
+                    // Another current folder is another PC: what changes here now is a test's
+                    // teardown, and no program runs on this PC any more to be told.
+                    if (Environment.CurrentDirectory != folder)
+                    {
+                        break;
+                    }
                     if (!now.SequenceEqual(known))
                     {
                         known = now;
