@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Reflection;
+using System.Threading;
 using Stubs.Devices;
 using Xunit;
 
@@ -73,6 +75,26 @@ namespace mibelia.Tests
                 Assert.Equal(1, cyrotix.GetConnectionCount);
                 Assert.Equal("1", first.State["PWR"]);
                 Assert.Equal("0", second.State["PWR"]);
+            }
+        }
+
+        [Fact]
+        public void StopEndsTheReceiveThatWaitsForTheClient()
+        {
+            using (var bench = new Bench())
+            {
+                var config = Config(bench, "CommunicationMethod 4");
+                var cyrotix = new MIBELIAToCyrotix(config, bench.AppendLog);
+                var server = (TcpServer)typeof(MIBELIAToCyrotix).GetField("_tcpServer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cyrotix);
+                var client = bench.Client(config.LocalPort);
+                Thread.Sleep(300);
+
+                server.Stop();
+
+                // the server hung up, and the receive it left waiting ends on a pool thread
+                Assert.Equal(0, client.GetStream().Read(new byte[1], 0, 1));
+                Thread.Sleep(300);
+                Assert.Equal(0, server.CurrentConnections);
             }
         }
 

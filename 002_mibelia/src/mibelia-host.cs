@@ -706,13 +706,27 @@ namespace mibelia
         private void ReceivedDataReady_Handler(IAsyncResult asyncResult)
         {
             var state = (asyncResult.AsyncState as TCPConnectionState);
-            state._socket.EndReceive(asyncResult);
-
-            // A readable socket with nothing available is treated as the peer having closed the
-            // connection.
-            if (state._socket.Available == 0)
+            try
             {
-                DropConnection(state);
+                state._socket.EndReceive(asyncResult);
+
+                // A readable socket with nothing available is treated as the peer having closed the
+                // connection.
+                if (state._socket.Available == 0)
+                {
+                    DropConnection(state);
+                    return;
+                }
+            }
+            catch
+            {
+                // The client reset the connection, or Stop shut the socket down and closed it while
+                // the receive waited: it is over either way.
+                lock (this)
+                {
+                    _activeConnections.Remove(state);
+                }
+                state._socket.Close();
                 return;
             }
 
