@@ -55,6 +55,23 @@ namespace mibelia.Tests
         }
 
         [Fact]
+        public void LoneLineFeedIsTheLampOffKey()
+        {
+            using (var bench = new Bench())
+            {
+                var board = new AVRBoard(17);
+                board.On["LAMP"] = true;
+                bench.Cable("COM5", board);
+                var config = Config(bench, "AVRCommunicationMethod 1", "AVRPorts COM5");
+                var avr = new MIBELIAToAVR(config, bench.AppendLog);
+                avr.Connect();
+
+                Assert.Equal("1COM5:LAMP off \n\r", Bench.Ask(bench.Client(config.LocalArduinoPort), "\n"));
+                Assert.False(board.On["LAMP"]);
+            }
+        }
+
+        [Fact]
         public void Method2FollowsTheDiscoveredPortList()
         {
             using (var bench = new Bench())

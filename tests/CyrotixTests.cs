@@ -79,6 +79,30 @@ namespace mibelia.Tests
         }
 
         [Fact]
+        public void SingleByteKeysReachTheProjectors()
+        {
+            using (var bench = new Bench())
+            {
+                var projector = new CyrotixProjector();
+                projector.State["BLK"] = "1";
+                bench.Cable("COM3", projector);
+                var config = Config(bench, "CommunicationMethod 4", "BeamerSerialPorts COM3");
+                var cyrotix = new MIBELIAToCyrotix(config, bench.AppendLog);
+                var client = bench.Client(config.LocalPort);
+
+                // 0x0D: UNBLANK
+                client.GetStream().WriteByte(0x0D);
+                Bench.AssertAnswers(Bench.ReadAnswer(client), "COM3:#BLK=0");
+
+                // 0xCA: STEREODYNAMIC, the dynamic preset with 3D on
+                client.GetStream().WriteByte(0xCA);
+                Bench.AssertAnswers(Bench.ReadAnswer(client), "COM3:#TDS=5", "COM3:#PST=0", "COM3:#TDS=2", "COM3:#BLK=0");
+                Assert.Equal("0", projector.State["PST"]);
+                Assert.Equal("2", projector.State["TDS"]);
+            }
+        }
+
+        [Fact]
         public void StopEndsTheReceiveThatWaitsForTheClient()
         {
             using (var bench = new Bench())

@@ -52,6 +52,31 @@ namespace mibelia.Tests
         }
 
         [Fact]
+        public void SingleByteKeysReachTheProjectors()
+        {
+            using (var bench = new Bench())
+            {
+                var projector = new SanyoProjector();
+                bench.Cable("COM3", projector);
+                var config = Config(bench, "CommunicationMethod 0", "CMDsUnBlank C00", "CMDsLampModeNormal C01");
+                config.DynamicBeamerSerialPorts.Add("COM3");
+                var sanyo = new MIBELIAToSanyo(config, bench.AppendLog);
+                sanyo.Connect();
+                var client = bench.Client(config.LocalPort);
+
+                // 13: UNHOLD
+                client.GetStream().WriteByte(13);
+                Bench.AssertAnswers(Bench.ReadAnswer(client), "COM3:000");
+                Assert.True(projector.PowerOn);
+
+                // 160: LampModeNormal
+                client.GetStream().WriteByte(160);
+                Bench.AssertAnswers(Bench.ReadAnswer(client), "COM3:000");
+                Assert.False(projector.PowerOn);
+            }
+        }
+
+        [Fact]
         public void Method0ReachesTheDiscoveredSerialProjectors()
         {
             using (var bench = new Bench())

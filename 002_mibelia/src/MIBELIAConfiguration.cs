@@ -160,7 +160,7 @@ public class MIBELIAConfiguration
 		CmdsMONOREAL = new List<string>() { "#TDS5!", "#PST4!", "#TDS2!", "#BLK0!" };
 		CmdsMONODYNAMIC = new List<string>() { "#TDS5!", "#PST0!", "#BLK0!" };
 		CmdsSTEREOREAL = new List<string>() { "#TDS5!", "#PST4!", "#TDS2!", "#BLK0!" };
-		CmdsSTEREODYNAMIC = new List<string>() { "#TDS5!", "#PST4!", "#TDS2!", "#BLK0!" };
+		CmdsSTEREODYNAMIC = new List<string>() { "#TDS5!", "#PST0!", "#TDS2!", "#BLK0!" };
 		CmdsGETIMAGEMODE = new List<string>() { "#PST?!" };
 		// RET_STRING_ values and ErrorCode have no key in the file reader, so they always keep
 		// these defaults.

@@ -326,7 +326,11 @@ namespace mibelia
             lock (_locker)
             {
                 _answers.Clear();
-                command = TrimString(command);
+                // a lone LF is the LAMP off key, not a line end
+                if (command != "\n")
+                {
+                    command = TrimString(command);
+                }
                 if (String.IsNullOrEmpty(command))
                 {
                     return;

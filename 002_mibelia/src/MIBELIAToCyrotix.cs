@@ -299,7 +299,8 @@ namespace mibelia
             lock (_locker)
             {
                 _answers.Clear();
-                command = TrimNewLine(command);
+                // a lone CR is the UNBLANK key, not a line end
+                if (command != "\r") { command = TrimNewLine(command); }
                 if (string.IsNullOrEmpty(command)) { return; }
                 switch (command.Length)
                 {
@@ -444,7 +445,8 @@ namespace mibelia
                     int bytesRead = conn.Read(buffer, 0, _bufferSize);
                     if (bytesRead > 0)
                     {
-                        _receivedStr += Encoding.UTF8.GetString(buffer, 0, bytesRead);
+                        // a single byte is a key code, which UTF-8 cannot carry above 0x7F
+                        _receivedStr += (bytesRead == 1) ? ((char)buffer[0]).ToString() : Encoding.UTF8.GetString(buffer, 0, bytesRead);
                         if ((_receivedStr.Length == 1) || (_receivedStr.IndexOf("!") >= 0))
                         {
                             processFunc(_receivedStr);

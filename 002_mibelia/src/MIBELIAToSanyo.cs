@@ -431,7 +431,11 @@ namespace mibelia
             lock (_locker)
             {
                 _answers.Clear();
-                command = TrimNewLine(command);
+                // a lone CR is the UNHOLD key, not a line end
+                if (command != "\r")
+                {
+                    command = TrimNewLine(command);
+                }
                 if (String.IsNullOrEmpty(command))
                 {
                     return;
@@ -614,7 +618,8 @@ namespace mibelia
                     {
 
                         // update received buffer
-                        _receivedStr += Encoding.UTF8.GetString(data, 0, bytes);
+                        // a single byte is a key code, which UTF-8 cannot carry above 127
+                        _receivedStr += (bytes == 1) ? ((char)data[0]).ToString() : Encoding.UTF8.GetString(data, 0, bytes);
 
                         if ((_receivedStr.Length == 1) || (_receivedStr.IndexOf('!') >= 0))
                         {
