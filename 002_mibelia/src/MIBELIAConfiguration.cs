@@ -165,10 +165,10 @@ public class MIBELIAConfiguration
 		// RET_STRING_ values and ErrorCode have no key in the file reader, so they always keep
 		// these defaults.
 		ErrorCode = "Error";
-		RET_STRING_REAL = "#IMP1!";
+		RET_STRING_REAL = "#IPM1!";
 		RET_STRING_DYNAMIC = "#IPM0!";
 		RET_STRING_3DNVIDIA = "#TDI2!";
-		RET_STRING_3DOFF = "#TDI2!";
+		RET_STRING_3DOFF = "#TDI5!";
 
 		// The default holds one empty string, not an empty list, so it has a count of 1. An
 		// InitializationCommands line replaces it.
