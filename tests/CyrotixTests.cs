@@ -44,10 +44,11 @@ namespace mibelia.Tests
             {
                 bench.Cable("COM3", new CyrotixProjector());
                 bench.Cable("COM4");
-                var config = Config(bench, "CommunicationMethod 4", "BeamerSerialPorts COM3 COM4");
+                // COM9 is configured but not there, so it cannot be opened
+                var config = Config(bench, "CommunicationMethod 4", "BeamerSerialPorts COM3 COM4 COM9");
                 var cyrotix = new MIBELIAToCyrotix(config, bench.AppendLog);
 
-                Bench.AssertAnswers(Bench.Ask(bench.Client(config.LocalPort), "#PWR?!"), "COM3:#PWR=0", "COM4:ERR");
+                Bench.AssertAnswers(Bench.Ask(bench.Client(config.LocalPort), "#PWR?!"), "COM3:#PWR=0", "COM4:ERR", "COM9:ERR");
             }
         }
 

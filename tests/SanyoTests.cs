@@ -52,6 +52,20 @@ namespace mibelia.Tests
         }
 
         [Fact]
+        public void PortThatFailsToOpenAnswersErrWhileTheOtherAnswers()
+        {
+            using (var bench = new Bench())
+            {
+                bench.Cable("COM3", new SanyoProjector());
+                var config = Config(bench, "CommunicationMethod 0");
+                config.DynamicBeamerSerialPorts.AddRange(new[] { "COM3", "COM9" });
+                var sanyo = new MIBELIAToSanyo(config, bench.AppendLog);
+
+                Bench.AssertAnswers(Bench.Ask(bench.Client(config.LocalPort), "\u003C"), "COM3:80", "COM9:ERR");
+            }
+        }
+
+        [Fact]
         public void SingleByteKeysReachTheProjectors()
         {
             using (var bench = new Bench())

@@ -210,7 +210,7 @@ namespace mibelia
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception e) { _logFunc(string.Format("\t{0}: Exception: {1}\n", conn.port, e.Message)); }
         }
 
         /// <summary>
@@ -221,15 +221,16 @@ namespace mibelia
         private void processSingleCommandSingleConnection(MIBELIAComConnection conn, string command)
         {
             if ((conn == null) || (string.IsNullOrEmpty(command))) { return; };
-            conn.Open();
-            conn.SetTimeouts(_timeout, _timeout);
-            conn.DiscardBuffers();
             string ans = "ERR";
             string output = string.Empty;
             try
             {
                 output += string.Format("\t{0}: {1} -->  ", conn.port, command);
                 if (_syncOnBarriers) { _barrierStart.SignalAndWait(); }
+                // opened after the start barrier, so a port that fails to open answers ERR and still meets the end barrier
+                conn.Open();
+                conn.SetTimeouts(_timeout, _timeout);
+                conn.DiscardBuffers();
                 if (_mibeliaConfig.NewCyrotixCommandSet == 0 )
                 {
                     if (!command.EndsWith("!")) { command += "!"; }

@@ -322,8 +322,9 @@ namespace mibelia
                 }   // end loop over commandSequence
 
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                _logFunc(String.Format("\t{0}: Exception: {1}\n", conn.port, e.Message));
             }
 
         }   // end processCommandSequenceSingle
@@ -340,9 +341,6 @@ namespace mibelia
                 return;
             }
 
-            // open connection
-            conn.Open();
-
             // send command and read answer
             String answer = "ERR";
             String log = String.Empty;
@@ -356,6 +354,10 @@ namespace mibelia
                 {
                     _barrierStart.SignalAndWait();     // first wait here
                 }
+
+                // open connection, after the first wait: a port that fails to open answers ERR
+                // and still reaches the second wait
+                conn.Open();
 
                 if ( !command.EndsWith("\r\n") ) {
                     command = command + "\r\n";
