@@ -72,6 +72,19 @@ namespace mibelia.Tests
         }
 
         [Fact]
+        public void DisabledModuleConnectsAndTakesCommandsWithNoBoards()
+        {
+            using (var bench = new Bench())
+            {
+                var avr = new MIBELIAToAVR(Config(bench, "AVRCommunicationMethod 3"), bench.AppendLog);
+
+                avr.Connect();
+                avr.processCommand("LAMP on");
+                Assert.Empty(avr.getAnswers());
+            }
+        }
+
+        [Fact]
         public void Method2FollowsTheDiscoveredPortList()
         {
             using (var bench = new Bench())

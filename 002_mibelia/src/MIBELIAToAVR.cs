@@ -19,7 +19,7 @@ namespace mibelia
         private List<String> _currentAVRPorts;                      // current list of autodetected AVR devices
         private int _portSpeed;                                     // serial port speed in bit/s
         private int _timeout;                                       // milliseconds
-        private List<MIBELIAComConnection> _connections;
+        private List<MIBELIAComConnection> _connections = new List<MIBELIAComConnection>();
 
         private bool _syncOnBarriers;
         private static Barrier _barrierStart;

@@ -18,7 +18,7 @@ namespace mibelia
 
         private int _portSpeed;
         private int _timeout;
-        private List<MIBELIAComConnection> _connections;
+        private List<MIBELIAComConnection> _connections = new List<MIBELIAComConnection>();
         private bool _syncOnBarriers;
         private static Barrier _barrierStart, _barrierEnd;
         private static List<Thread> threadList = new List<Thread>();

@@ -14,7 +14,7 @@ namespace mibelia
         // data
         private static readonly object _locker = new object();
         private List<String> _currentBeamerSerialPorts;             // current list of autodetected beamer serial devices
-        private List<MIBELIASanyoConnection> _connections;
+        private List<MIBELIASanyoConnection> _connections = new List<MIBELIASanyoConnection>();
 
         private bool _syncOnBarriers;
         private static Barrier _barrierStart;
