@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
 using Stubs.Devices;
 using Xunit;
 
@@ -48,6 +50,25 @@ namespace mibelia.Tests
 
                 Bench.AssertAnswers(Bench.Ask(bench.Client(config.LocalPort), "\u003C"), "127.0.0.1:ERR", "127.0.0.2:80");
                 Assert.False(refusing.PowerOn);
+            }
+        }
+
+        [Fact]
+        public void ProjectorThatNeverAnswersGetsErrAfterTheStreamTimeout()
+        {
+            using (var bench = new Bench())
+            {
+                int beamerPort = Bench.FreePort();
+                // takes the connection and never says a word
+                var silent = new TcpListener(IPAddress.Parse("127.0.0.1"), beamerPort);
+                silent.Start();
+                using var taking = new SanyoProjector();
+                taking.ListenOnLan("127.0.0.2", beamerPort, "0000");
+                var config = Config(bench, "CommunicationMethod 2", "BeamerIPs 127.0.0.1 127.0.0.2", $"BeamerTCPPort {beamerPort}", "NetworkStreamTimeout 300");
+                var sanyo = new MIBELIAToSanyo(config, bench.AppendLog);
+
+                Bench.AssertAnswers(Bench.Ask(bench.Client(config.LocalPort), "\u003C"), "127.0.0.1:ERR", "127.0.0.2:80");
+                silent.Stop();
             }
         }
 

@@ -11,6 +11,7 @@ namespace mibelia
         private readonly object _locker = new object();
         private string _ip;
         private int _port;
+        private int _readTimeout;
 
         private bool _isConnected;
         private TcpClient _client;
@@ -22,13 +23,14 @@ namespace mibelia
         }   // =================================================================================================================
 
 
-        public MIBELIANetworkConnection(string IP, int port)
+        public MIBELIANetworkConnection(string IP, int port, int readTimeout)
         {
 
             lock (_locker)
             {
                 _ip = IP;
                 _port = port;
+                _readTimeout = readTimeout;
                 _isConnected = false;
                 _client = new TcpClient();
             }
@@ -83,12 +85,15 @@ namespace mibelia
 
 
                     _stream = _client.GetStream();
+                    // a projector that does not answer ends the read with an empty reply
+                    _stream.ReadTimeout = _readTimeout;
                     _isConnected = true;
                 }
 
                 // unable to connect - del / disable this connection
                 catch (Exception)
                 {
+                    _client.Close();
                     return;
                 }
             }

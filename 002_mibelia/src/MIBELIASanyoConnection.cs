@@ -77,7 +77,7 @@ namespace mibelia
             }
         }
 
-        public MIBELIASanyoConnection(appendToLogFunc logFunc, int tcpPort, string ip, bool synced = true)
+        public MIBELIASanyoConnection(appendToLogFunc logFunc, int tcpPort, string ip, bool synced = true, int timeout = 3000)
         {
            lock (_locker)
            {
@@ -89,7 +89,7 @@ namespace mibelia
                 _synced = synced;
                 _communicationMethod = 1;
 
-                _netConnection = new MIBELIANetworkConnection(_ip, _tcpPort);
+                _netConnection = new MIBELIANetworkConnection(_ip, _tcpPort, timeout);
                 _isConnected = false;
             }
         }
@@ -106,8 +106,8 @@ namespace mibelia
         /// <summary>
         /// Opening an already open connection does nothing. A serial open counts as connected
         /// without any reply from the device. A network open only counts as connected once the
-        /// reply to the PIN contains "Hello". Otherwise _isConnected stays false and every Write
-        /// and Read does nothing.
+        /// reply to the PIN contains "Hello". Otherwise the link is dropped, _isConnected stays false
+        /// and every Write and Read does nothing.
         /// </summary>
         public void Open()
         {
@@ -134,6 +134,7 @@ namespace mibelia
                             _isConnected = true;
                             return;
                         }
+                        _netConnection.Disconnect();
                         break;
 
                     default:

@@ -91,7 +91,7 @@ namespace mibelia
                     {
                         _connections.Add(
                             new MIBELIASanyoConnection(_logFunc, _mibeliaConfig.BeamerTCPPort,
-                                                beamerIP, true));
+                                                beamerIP, true, _mibeliaConfig.StreamTimeout));
                     }
 
                     _syncOnBarriers = false;
