@@ -275,18 +275,17 @@ namespace mibelia
 
                 log = log + String.Format("{0}\n", answer);
 
-
-                // update list
-                lock (_locker)
-                {
-                    var fileName = new Tuple<string, string>(conn.port, answer);
-                    _answers.Add(fileName);
-                }
-
             }
             catch (Exception e)
             {
                 log = log + String.Format("\tException: {0}\n", e.Message);
+            }
+
+            // update list, with ERR for a board that did not answer
+            lock (_locker)
+            {
+                var fileName = new Tuple<string, string>(conn.port, answer);
+                _answers.Add(fileName);
             }
 
             _logFunc(log);              // prevent interleaved text cases
@@ -539,7 +538,7 @@ namespace mibelia
                                         String line = String.Format("{0}:{1} ", tuple.Item1, tuple.Item2);
                                         _logFunc(line);
                                         char[] chArr = line.ToCharArray();
-                                        conn.Write(Encoding.UTF8.GetBytes(chArr), 0, chArr.Length);
+                                        conn.Write(Encoding.UTF8.GetBytes(chArr), 0, Encoding.UTF8.GetByteCount(chArr));
                                     }
                                     _logFunc(String.Format("\n"));
 
@@ -558,10 +557,10 @@ namespace mibelia
 
                             }   // end if answer(s) available
 
-                        }   // end known command received
+                            // reset buffer: only a whole command leaves it, a part waits for the rest
+                            _receivedStr = "";
 
-                        // reset buffer
-                        _receivedStr = "";
+                        }   // end known command received
 
 
                     }   // end if data received

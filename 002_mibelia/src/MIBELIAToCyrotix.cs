@@ -141,7 +141,7 @@ namespace mibelia
                 {
                     _logFunc(string.Format("\t + {0}\n", p));
                     _currentBeamerSerialPorts.Add(p);
-                    MIBELIAComConnection newcon = new MIBELIAComConnection(p, _portSpeed, _logFunc, _timeout, Parity.None, 8, StopBits.One);
+                    MIBELIAComConnection newcon = new MIBELIAComConnection(p, _portSpeed, _logFunc, _timeout, _mibeliaConfig.SerialParity, _mibeliaConfig.SerialDataBits, _mibeliaConfig.SerialStopBits);
                     newcon.Open();
                     _connections.Add(newcon);
                 }
@@ -464,7 +464,7 @@ namespace mibelia
                                         string anstr = string.Format("{0}:{1} ", answer.Item1, answer.Item2);
                                         _logFunc(anstr);
                                         char[] answerStrChar = anstr.ToCharArray();
-                                        conn.Write(Encoding.UTF8.GetBytes(answerStrChar), 0, answerStrChar.Length);
+                                        conn.Write(Encoding.UTF8.GetBytes(answerStrChar), 0, Encoding.UTF8.GetByteCount(answerStrChar));
                                     }
                                     _logFunc(string.Format("\n", ""));
                                     conn.WriteByte(0x0A);
@@ -475,8 +475,9 @@ namespace mibelia
                                     _logFunc(string.Format("TCP server is unable to write to stream {0}:{1} --> {2}\n", conn._server.LocalIPAddress, conn._server.LocalPort, e.Message));
                                 }
                             }
+                            // only a whole command leaves the buffer; a part waits for the rest
+                            _receivedStr = "";
                         }
-                        _receivedStr = "";
                     }
                     else
                     {

@@ -75,7 +75,7 @@ namespace mibelia
                 case 0:     // autodetected serial projectors
                     _logFunc("Initializing the communication to VRWall projectors ...\n");
                     _currentBeamerSerialPorts = new List<string>(mibeliaConfig.DynamicBeamerSerialPorts);
-                    logFunc(String.Format("\tCyrotixCommunication Method = 1 --> using autodetected projector port(s): ", _currentBeamerSerialPorts));
+                    logStringList("\tCyrotixCommunication Method = 1 --> using autodetected projector port(s): ", _currentBeamerSerialPorts);
                     setupConnections();
                     _logFunc("Initializing the communication to VRWall projectors is complete.\n");
                     _syncOnBarriers = true;
@@ -646,7 +646,7 @@ namespace mibelia
                                         String line = String.Format("{0}:{1} ", tuple.Item1, tuple.Item2);
                                         _logFunc(line);
                                         char[] chArr = line.ToCharArray();
-                                        conn.Write(Encoding.UTF8.GetBytes(chArr), 0, chArr.Length);
+                                        conn.Write(Encoding.UTF8.GetBytes(chArr), 0, Encoding.UTF8.GetByteCount(chArr));
                                     }
                                     _logFunc(String.Format("\n"));
 
@@ -665,10 +665,10 @@ namespace mibelia
 
                             }   // end if answer(s) available
 
-                        }   // end known command received
+                            // reset buffer: only a whole command leaves it, a part waits for the rest
+                            _receivedStr = "";
 
-                        // reset buffer
-                        _receivedStr = "";
+                        }   // end known command received
 
 
                     }   // end if data received
