@@ -19,6 +19,8 @@ namespace mibelia
         /// </summary>
         private readonly ManagementEventWatcher _deviceWatcher = new ManagementEventWatcher(new WqlEventQuery("SELECT * FROM Win32_DeviceChangeEvent WHERE EventType = 2 OR EventType = 3"));
         private List<string> _serialPorts = new List<string>();
+        // WMI events arrive on worker threads and may meet a manual rescan
+        private readonly object _locker = new object();
 
         // --------------------------------------------------------------------
         // Constructor
@@ -120,19 +122,22 @@ namespace mibelia
                     }
                 }
 
-                var removedDevices = SerialPorts.Except(currList).ToList();
-                var addedDevices = currList.Except(SerialPorts).ToList();
-                // Only added or removed names count as a change, so a different order alone raises
-                // no event.
-                if (!removedDevices.Any() && !addedDevices.Any()) return;
-                // This is a string sort, so "COM10" comes before "COM2".
-                currList.Sort();
-                // Anyone still holding the previous list reference sees it emptied.
-                _serialPorts.Clear();
-                // Assigns the field directly, so PropertyChanged is not raised; subscribers learn
-                // of the change through Changed.
-                _serialPorts = currList;
-                OnChanged(EventArgs.Empty);
+                lock (_locker)
+                {
+                    var removedDevices = SerialPorts.Except(currList).ToList();
+                    var addedDevices = currList.Except(SerialPorts).ToList();
+                    // Only added or removed names count as a change, so a different order alone raises
+                    // no event.
+                    if (!removedDevices.Any() && !addedDevices.Any()) return;
+                    // This is a string sort, so "COM10" comes before "COM2".
+                    currList.Sort();
+                    // Anyone still holding the previous list reference sees it emptied.
+                    _serialPorts.Clear();
+                    // Assigns the field directly, so PropertyChanged is not raised; subscribers learn
+                    // of the change through Changed.
+                    _serialPorts = currList;
+                    OnChanged(EventArgs.Empty);
+                }
             }
 
             catch (ManagementException)
