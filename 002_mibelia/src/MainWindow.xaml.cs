@@ -146,6 +146,11 @@ namespace mibelia
                             break;
                         case (4): // control via SerialTCP
                         case (5): // control via Serial RS232 hardware
+                            // method 5 has no manager until the first projector port is found
+                            if (mibeliaToCyrotix == null)
+                            {
+                                break;
+                            }
                             mibeliaToCyrotix.processCommand(sendCmd);
 
                             foreach (Tuple<string, string> entry in mibeliaToCyrotix.getAnswers())
@@ -193,7 +198,7 @@ namespace mibelia
                 {
                     Dispatcher.Invoke(delegate
                     {
-                        WindowState = System.Windows.WindowState.Maximized;
+                        WindowState = System.Windows.WindowState.Minimized;
                     });
                 }
 
