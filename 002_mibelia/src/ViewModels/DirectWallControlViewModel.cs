@@ -211,7 +211,7 @@ namespace mibelia.ViewModels {
         /// </summary>
         private void ProcessButtonClick(String buttonContent) {
             // Disabled before any batch is chosen. When no caption matches or the batch is empty,
-            // nothing re-enables the buttons here.
+            // they are enabled again at once, as there is no batch to wait for.
             ButtonEnabled = false;
             String _commands = String.Empty;
 
@@ -284,6 +284,9 @@ namespace mibelia.ViewModels {
                 // Started as a task so the click handler returns before the projectors answer.
                 Task t = new Task(() => processCommandsThread(_commands));
                 t.Start();
+            }
+            else {
+                ButtonEnabled = true;
             }
         }
 
