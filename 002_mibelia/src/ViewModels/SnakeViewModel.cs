@@ -69,9 +69,8 @@ namespace mibelia.ViewModels {
         public SnakeViewModel() {
             this.LabelText = "MIBELIA Snake Log";
             this.LogText = "3DInsight VR-Wall management utility\n\nWelcome.\n\n";
-            // Only the existence of test.jpg is checked, and then test2.jpg is loaded; a missing
-            // test2.jpg surfaces as UnsetValue.
-            if (File.Exists(@"..\..\..\Testbilder\test.jpg")) {
+            // test2.jpg is loaded in place of test1.jpg only when it exists.
+            if (File.Exists(@"..\..\..\Testbilder\test2.jpg")) {
                 this.SnakeImagePath = @"..\..\..\Testbilder\test2.jpg";
                 OnPropertyChanged(new PropertyChangedEventArgs("SnakeImageSource"));
             }

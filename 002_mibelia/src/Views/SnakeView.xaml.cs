@@ -282,12 +282,13 @@ namespace mibelia.Views
                 // find closed point and replace it with the new mouse point
                 var closestPointIdx = FindClosedPointIdx(oldQuad, mousePoint);
 
-                // Writes into the caller's collection. The moved corner therefore persists even
-                // when oldQuad is returned below.
-                oldQuad[closestPointIdx] = mousePoint;
+                // Moves the corner in a copy, so oldQuad is still the unchanged quad when it is
+                // returned below.
+                var movedQuad = oldQuad.ToList();
+                movedQuad[closestPointIdx] = mousePoint;
 
                 // conclude new quad with convex hull
-                newQuad = CalculateConvexHull(oldQuad.ToList());
+                newQuad = CalculateConvexHull(movedQuad);
 
                // check if the number of corners really have been adjusted, otherwise ignore adjustiment
                if (newQuad.Count == 4)
@@ -637,8 +638,9 @@ namespace mibelia.Views
 
                 // Converts the canvas position, in image pixels, to an offset in the zoomed
                 // content. This also runs on the first left click.
-                ScrollViewer_ZommableImage.ScrollToHorizontalOffset(mousePoint.X * Zoom.Value - (HRect.Width / 2));
-                ScrollViewer_ZommableImage.ScrollToVerticalOffset(mousePoint.Y * Zoom.Value - (HRect.Height / 2));
+                // HRect is in image pixels too, so its half is zoomed like the point.
+                ScrollViewer_ZommableImage.ScrollToHorizontalOffset((mousePoint.X - (HRect.Width / 2)) * Zoom.Value);
+                ScrollViewer_ZommableImage.ScrollToVerticalOffset((mousePoint.Y - (HRect.Height / 2)) * Zoom.Value);
             }
         }
 
