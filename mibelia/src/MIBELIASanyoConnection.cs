@@ -13,7 +13,7 @@ namespace mibelia
         private MIBELIAComConnection _comConnection;
 
         private readonly string _comPort;
-        private readonly int _boudrate;
+        private readonly int _baudrate;
         private readonly Parity _parity;
         private readonly int _databits;
         private readonly StopBits _stopBits;
@@ -53,7 +53,7 @@ namespace mibelia
             }
         }
 
-        public MIBELIASanyoConnection(appendToLogFunc logFunc, string comPort, int timeout = 3000, bool synced = true, int boudrate = 19200, Parity parity = Parity.None, int databits = 8, StopBits stopbits = StopBits.One)
+        public MIBELIASanyoConnection(appendToLogFunc logFunc, string comPort, int timeout = 3000, bool synced = true, int baudrate = 19200, Parity parity = Parity.None, int databits = 8, StopBits stopbits = StopBits.One)
         {
             lock (_locker)
             {
@@ -62,7 +62,7 @@ namespace mibelia
                 Peer = comPort;
                 _comPort = comPort;
                 _synced = synced;
-                _boudrate = boudrate;
+                _baudrate = baudrate;
                 _parity = parity;
                 _databits = databits;
                 _stopBits = stopbits;
@@ -70,7 +70,7 @@ namespace mibelia
 
                 _communicationMethod = 0;
 
-                _comConnection = new MIBELIAComConnection(_comPort, _boudrate, _logFunc, _timeout, _parity, _databits, stopbits);
+                _comConnection = new MIBELIAComConnection(_comPort, _baudrate, _logFunc, _timeout, _parity, _databits, stopbits);
                 _isConnected = false;
 
                 _logFunc($"   + using port {_comPort}\n");

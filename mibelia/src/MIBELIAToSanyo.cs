@@ -410,18 +410,18 @@ namespace mibelia
         {
             if (File.Exists(fn))
             {
-                Process enc = new Process();
-                enc.StartInfo.FileName = fn;
-                enc.StartInfo.Arguments = args;
-                enc.StartInfo.CreateNoWindow = true;
-                enc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                enc.Start();
-                for (int i = 0; !enc.WaitForExit(1000) && i < 30; i++) ;
-                if (!enc.HasExited)
+                Process process = new Process();
+                process.StartInfo.FileName = fn;
+                process.StartInfo.Arguments = args;
+                process.StartInfo.CreateNoWindow = true;
+                process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                process.Start();
+                for (int i = 0; !process.WaitForExit(1000) && i < 30; i++) ;
+                if (!process.HasExited)
                 {
-                    enc.Kill();
+                    process.Kill();
                 }
-                else enc.Close();
+                else process.Close();
             }
         }   // end startProcess
 

@@ -615,7 +615,7 @@ namespace mibelia
             notifyIcon.Visibility = (notifyIcon.Visibility == Visibility.Visible) ? Visibility.Collapsed : Visibility.Visible;
         }
 
-        private void ShowHideMainindow()
+        private void ShowHideMainWindow()
         {
             if (this.Visibility == Visibility.Hidden)
             {
@@ -636,13 +636,13 @@ namespace mibelia
             // Only a left double-click toggles the window.
             if (e.ChangedButton == System.Windows.Input.MouseButton.Left)
             {
-                ShowHideMainindow();
+                ShowHideMainWindow();
             }
         }
 
         private void OnShowHideClick(object sender, RoutedEventArgs e)
         {
-            ShowHideMainindow();
+            ShowHideMainWindow();
         }
 
         private void OnExitClick(object sender, RoutedEventArgs e)

@@ -99,14 +99,14 @@ namespace mibelia
                 var options = PrepareOptions();
                 var scope = PrepareScope(Environment.MachineName, options, @"\root\CIMV2");
                 // Only devices reporting no configuration error are listed.
-                var Query = new ObjectQuery("SELECT * FROM Win32_PnPEntity WHERE ConfigManagerErrorCode = 0");
-                using (var searcher = new ManagementObjectSearcher(scope, Query))
+                var query = new ObjectQuery("SELECT * FROM Win32_PnPEntity WHERE ConfigManagerErrorCode = 0");
+                using (var searcher = new ManagementObjectSearcher(scope, query))
                 {
                     string sCaption = null;
-                    foreach (ManagementObject WniPART in searcher.Get())
+                    foreach (ManagementObject device in searcher.Get())
                     {
-                        if (WniPART == null) continue;
-                        var o = WniPART["Caption"];
+                        if (device == null) continue;
+                        var o = device["Caption"];
                         if (o == null) continue;
                         {
                             sCaption = o.ToString();
@@ -115,8 +115,8 @@ namespace mibelia
                             {
                                 // Cuts from the last "(COM" and strips the brackets, e.g. "USB
                                 // Serial Device (COM3)" gives "COM3".
-                                string _disName = sCaption.Substring(sCaption.LastIndexOf("(COM")).Replace("(", string.Empty).Replace(")", string.Empty);
-                                currList.Add(_disName);
+                                string portName = sCaption.Substring(sCaption.LastIndexOf("(COM")).Replace("(", string.Empty).Replace(")", string.Empty);
+                                currList.Add(portName);
                             }
                         }
                     }

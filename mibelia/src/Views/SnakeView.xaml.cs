@@ -92,13 +92,13 @@ namespace mibelia.Views
         }
 
         /// <summary>
-        /// Calculate the angle between two points
+        /// Calculates the cosine of the angle between two vectors
         /// </summary>
         /// <param name="p1">first point</param>
         /// <param name="p2">second point</param>
         /// <returns></returns>
 
-        private double AngleBetween(Point p1, Point p2)
+        private double CosineBetween(Point p1, Point p2)
         {
             Point point1 = Normalize(p1);
             Point point2 = Normalize(p2);
@@ -225,17 +225,17 @@ namespace mibelia.Views
         #region Graphical functions
 
         /// <summary>
-        /// Find the closed point to the mouse click
+        /// Find the closest point to the mouse click
         /// </summary>
         /// <param name="points"></param>
         /// <param name="point">mouse point</param>
         /// <returns>closest points</returns>
 
-        private int FindClosedPointIdx(PointCollection points, Point point)
+        private int FindClosestPointIdx(PointCollection points, Point point)
         {
             if (points == null)
             {
-                throw new ArgumentException("FindClosedPointIdx:  point set required", "points");
+                throw new ArgumentException("FindClosestPointIdx:  point set required", "points");
             }
 
             // An empty collection returns 0. Because the comparison is strict, the first of
@@ -279,8 +279,8 @@ namespace mibelia.Views
 
             try
             {
-                // find closed point and replace it with the new mouse point
-                var closestPointIdx = FindClosedPointIdx(oldQuad, mousePoint);
+                // find the closest point and replace it with the new mouse point
+                var closestPointIdx = FindClosestPointIdx(oldQuad, mousePoint);
 
                 // Moves the corner in a copy, so oldQuad is still the unchanged quad when it is
                 // returned below.
@@ -459,8 +459,8 @@ namespace mibelia.Views
                 // cosRef1 and cosRef2 are the x and y parts of the unit edge direction. The edge
                 // (0,0)->(100,0) with gap 22.5 is drawn from (22.5,0) to (77.5,0). A zero-length
                 // edge gives NaN ends.
-                double cosRef1 = AngleBetween(pointRef1, pointVector);
-                double cosRef2 = AngleBetween(pointVector, pointRef2);
+                double cosRef1 = CosineBetween(pointRef1, pointVector);
+                double cosRef2 = CosineBetween(pointVector, pointRef2);
 
                 line.X1 = point.X + cosRef1 * gap;
                 line.Y1 = point.Y + cosRef2 * gap;
@@ -539,7 +539,7 @@ namespace mibelia.Views
 
             // Recomputed because the hull reorders the corners from the leftmost one, so the old
             // index may now name another corner.
-            _currentPoint = FindClosedPointIdx(Snake.Points, mousePoint);
+            _currentPoint = FindClosestPointIdx(Snake.Points, mousePoint);
 
             DrawPolygon(GridSV, Snake.Points, _currentPoint, _normalBrush, _activeBrush);
 
@@ -829,28 +829,28 @@ namespace mibelia.Views
                 var senderButton = (Button) sender;
 
                 // Point is a struct, so this is a copy. The write-back below is required.
-                var moveG = Snake.Points[_currentPoint];
+                var corner = Snake.Points[_currentPoint];
 
                 if (senderButton == buttonUp)
                 {
-                    moveG.Y--;
+                    corner.Y--;
                 }
                 if (senderButton == buttonDown)
                 {
-                    moveG.Y++;
+                    corner.Y++;
                 }
                 if (senderButton == buttonLeft)
                 {
-                    moveG.X--;
+                    corner.X--;
                 }
                 if (senderButton == buttonRight)
                 {
-                    moveG.X++;
+                    corner.X++;
                 }
 
                 // Nudging moves the corner by one image pixel and does not rebuild the hull, so
                 // the corner order is left as it is.
-                Snake.Points[_currentPoint] = moveG;
+                Snake.Points[_currentPoint] = corner;
 
                 DrawPolygon(
                     GridSV, Snake.Points, _currentPoint,
