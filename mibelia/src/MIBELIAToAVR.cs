@@ -284,8 +284,7 @@ namespace mibelia
             // update list, with ERR for a board that did not answer
             lock (_locker)
             {
-                var fileName = new Tuple<string, string>(conn.port, answer);
-                _answers.Add(fileName);
+                _answers.Add(new Tuple<string, string>(conn.port, answer));
             }
 
             _logFunc(log);              // prevent interleaved text cases

@@ -241,7 +241,7 @@ namespace mibelia
                 }
                 conn.Write(command);
                 int rc = conn.ReadByte();
-                if (rc < 0) { rc = (int)'\r'; }
+                if (rc < 0) { rc = '\r'; }
                 ans = Convert.ToChar(rc).ToString();
                 while (conn.Available() > 0)
                 {
@@ -263,8 +263,7 @@ namespace mibelia
             {
                 lock (_locker)
                 {
-                    Tuple<string, string> t = new Tuple<string, string>(conn.port, ans);
-                    _answers.Add(t);
+                    _answers.Add(new Tuple<string, string>(conn.port, ans));
                 }
                 conn.Close();
             }

@@ -388,8 +388,7 @@ namespace mibelia
                 // update TCP answers list
                 lock (_locker)
                 {
-                    var fileName = new Tuple<string, string>(conn.port, answer);
-                    _answers.Add(fileName);
+                    _answers.Add(new Tuple<string, string>(conn.port, answer));
                 }
 
                 conn.Close();

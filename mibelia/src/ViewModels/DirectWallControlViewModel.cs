@@ -274,8 +274,7 @@ namespace mibelia.ViewModels {
             // in one batch. The list is copied so the configured list is not extended.
             if (buttonContent == SViewModeSTATE) {
                 var cmdSte = new List<String>(n2sconfig.CmdsGETSTEREOMODE);
-                var cmdIma = n2sconfig.CmdsGETIMAGEMODE;
-                cmdSte.AddRange(cmdIma);
+                cmdSte.AddRange(n2sconfig.CmdsGETIMAGEMODE);
                 _commands = stringArrayToSingleString(cmdSte);
             }
 

@@ -120,7 +120,7 @@ namespace mibelia.ViewModels
         public void RaiseCanExecuteChanged()
         {
             // IMPORTANT
-            Application.Current.Dispatcher.Invoke((Action)(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 if (CanExecuteChanged != null)
                 {
@@ -129,7 +129,7 @@ namespace mibelia.ViewModels
 
                 // Makes WPF re-query CanExecute on all commands.
                 CommandManager.InvalidateRequerySuggested();
-            }));
+            });
         }
 
         public void Execute(object parameter)

@@ -78,14 +78,10 @@ namespace mibelia.ViewModels {
             // Replaces the initial collection. The points are added afterwards, which does not
             // raise SnakePoints again; the corners run in order 1 to 4 around the outline.
             SnakePoints = new PointCollection();
-            Point p1 = new Point(100.0, 100.0);
-            Point p2 = new Point(400.0, 120.0);
-            Point p3 = new Point(450.0, 500.0);
-            Point p4 = new Point(80.0, 600.0);
-            SnakePoints.Add(p1);
-            SnakePoints.Add(p2);
-            SnakePoints.Add(p3);
-            SnakePoints.Add(p4);
+            SnakePoints.Add(new Point(100.0, 100.0));
+            SnakePoints.Add(new Point(400.0, 120.0));
+            SnakePoints.Add(new Point(450.0, 500.0));
+            SnakePoints.Add(new Point(80.0, 600.0));
         }
     }
 }

@@ -131,9 +131,7 @@ namespace mibelia.Views
             }
             
             // From image pixels to zoomed layout units, e.g. (100,50) at zoom 1.5 gives (150,75).
-            Point point = new Point(p.X * Zoom.Value,p.Y * Zoom.Value);
-
-            return point;
+            return new Point(p.X * Zoom.Value, p.Y * Zoom.Value);
         }
 
         /// <summary>
@@ -331,10 +329,9 @@ namespace mibelia.Views
 
             var crossLines = new Collection<Line>();
             
-            var Center = new Point(p.X, p.Y);
             // Top-left of the cross box. Centre (50,50) with size 15 spans (42.5,42.5) to
             // (57.5,57.5).
-            var StartPoint = new Point(Center.X - crossSize / 2, Center.Y - crossSize / 2);
+            var StartPoint = new Point(p.X - crossSize / 2, p.Y - crossSize / 2);
             var EndPoint = new Point(StartPoint.X + crossSize, StartPoint.Y + crossSize);
 
             var line1 = new Line();
