@@ -215,5 +215,5 @@ namespace mibelia
 
 
 
-    }   // end class MIBELIANetwork
-}   // end namespace MIBELIA
+    }   // end class MIBELIANetworkConnection
+}   // end namespace mibelia
